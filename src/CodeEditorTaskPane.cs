@@ -285,6 +285,8 @@ print(""Slide created!"")";
             // Add tabs
             mainTabs.TabPages.Add(editorTab);
             mainTabs.TabPages.Add(pinsTab);
+            InitializeAiTab();
+            InitializeHistoryTab();
             mainTabs.SelectedIndex = 0; // Editor tab is default
 
             this.Controls.Add(mainTabs);

@@ -152,7 +152,8 @@ __builtins__['open'] = _safe_open";
     ppLayoutComparison = 3
     ppLayoutContentWithCaption = 4
 
-PpSlideLayout = _LayoutEnum()";
+PpSlideLayout = _LayoutEnum()
+globals().update((k, v) for k, v in vars(_LayoutEnum).items() if k.startswith('ppLayout'))";
 
             try
             {
