@@ -163,7 +163,6 @@ namespace Microsoft.Office.Interop.PowerPoint
     public class Sequence
     {
         internal readonly List<Effect> Items = new List<Effect>();
-        public int Count => Items.Count;
 
         /// <summary>Takes plain ints, as PowerPoint's late binding does for script callers.</summary>
         public Effect AddEffect(Shape Shape, int effectId, int Level = 0, int trigger = 1, int Index = -1)
