@@ -96,9 +96,9 @@ Answer with the Python code only, no explanations.";
             if (text.StartsWith("```"))
             {
                 int firstNewline = text.IndexOf('\n');
-                text = firstNewline < 0 ? "" : text.Substring(firstNewline + 1);
-                if (text.TrimEnd().EndsWith("```"))
-                    text = text.TrimEnd().Substring(0, text.TrimEnd().Length - 3);
+                text = firstNewline < 0 ? "" : text.Substring(firstNewline + 1).TrimEnd();
+                if (text.EndsWith("```"))
+                    text = text.Substring(0, text.Length - 3);
             }
             return text.Trim();
         }
