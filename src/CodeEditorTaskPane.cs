@@ -50,6 +50,9 @@ namespace CodedSlide
         // ✅ Tab Control to switch between Code Editor and Pins
         private TabControl mainTabs;
 
+        // The menu of the last right-click on a pin or history row
+        private ContextMenuStrip rowContextMenu;
+
         public CodeEditorTaskPane()
         {
             InitializeComponent();
@@ -626,12 +629,14 @@ print(""Slide created!"")";
         }
 
         /// <summary>
-        /// A new menu is built for every right-click. Its handlers capture the row index as it was
-        /// when the menu opened, and read pins[index] only when clicked.
+        /// A new menu is built for every right-click, and the previous one is disposed. Its handlers
+        /// capture the row index as it was when the menu opened, and read pins[index] only when
+        /// clicked.
         /// </summary>
         private void ShowPinContextMenu(int index, Point location)
         {
-            ContextMenuStrip contextMenu = new ContextMenuStrip();
+            rowContextMenu?.Dispose();
+            ContextMenuStrip contextMenu = rowContextMenu = new ContextMenuStrip();
             ToolStripMenuItem renameItem = new ToolStripMenuItem("✏️ Rename");
             renameItem.Click += (s, ev) =>
             {
@@ -755,7 +760,7 @@ print(""Slide created!"")";
                     case Keys.V:
                         if (Clipboard.ContainsText())
                         {
-                            string text = Clipboard.GetText(TextDataFormat.Text);
+                            string text = Clipboard.GetText(TextDataFormat.UnicodeText);
                             editorTextBox.SelectedText = text;
                         }
                         e.SuppressKeyPress = true;
@@ -1204,7 +1209,7 @@ print(""Slide created!"")";
             {
                 if (Clipboard.ContainsText())
                 {
-                    string text = Clipboard.GetText(TextDataFormat.Text);
+                    string text = Clipboard.GetText(TextDataFormat.UnicodeText);
                     promptBox.SelectedText = text;
                 }
                 e.SuppressKeyPress = true;
@@ -1349,8 +1354,11 @@ print(""Slide created!"")";
                     try
                     {
                         // Image.FromFile keeps the file open for as long as the Image exists.
-                        // RemoveImageButton_Click disposes it to release the file.
+                        // The image it replaces is disposed here, and RemoveImageButton_Click
+                        // disposes the last one, to release the files.
+                        Image previousImage = imagePreview.Image;
                         imagePreview.Image = Image.FromFile(selectedImagePath);
+                        previousImage?.Dispose();
                         imagePreview.Visible = true;
                         removeImageButton.Visible = true;
                         // Position remove button at top-right of preview
@@ -1706,34 +1714,38 @@ print(""Slide created!"")";
             // Line 1: Time
             string timeText = item.GetFormattedTime();
             using (var textBrush = new SolidBrush(secondaryColor))
+            using (var font = new Font("Segoe UI", 8))
             {
                 // The three text lines sit at 5, 22 and 42 px inside the 60 px row: time, prompt
                 // preview, then model.
-                e.Graphics.DrawString(timeText, new Font("Segoe UI", 8), textBrush, e.Bounds.Left + 10, e.Bounds.Top + 5);
+                e.Graphics.DrawString(timeText, font, textBrush, e.Bounds.Left + 10, e.Bounds.Top + 5);
             }
 
             // Line 2: Prompt preview
             string preview = item.GetPreview(45);
             using (var textBrush = new SolidBrush(textColor))
+            using (var font = new Font("Segoe UI", 10, FontStyle.Bold))
             {
-                e.Graphics.DrawString(preview, new Font("Segoe UI", 10, FontStyle.Bold), textBrush, e.Bounds.Left + 10, e.Bounds.Top + 22);
+                e.Graphics.DrawString(preview, font, textBrush, e.Bounds.Left + 10, e.Bounds.Top + 22);
             }
 
             // Line 3: Model used
             string modelText = "Model: " + item.ModelUsed;
             using (var textBrush = new SolidBrush(secondaryColor))
+            using (var font = new Font("Segoe UI", 8))
             {
-                e.Graphics.DrawString(modelText, new Font("Segoe UI", 8), textBrush, e.Bounds.Left + 10, e.Bounds.Top + 42);
+                e.Graphics.DrawString(modelText, font, textBrush, e.Bounds.Left + 10, e.Bounds.Top + 42);
             }
         }
 
         /// <summary>
-        /// The menu handlers capture the row index when the menu opens and read
-        /// historyList.Items[index] only when clicked.
+        /// As for pins, the previous menu is disposed. The menu handlers capture the row index when
+        /// the menu opens and read historyList.Items[index] only when clicked.
         /// </summary>
         private void ShowHistoryContextMenu(int index, Point location)
         {
-            ContextMenuStrip contextMenu = new ContextMenuStrip();
+            rowContextMenu?.Dispose();
+            ContextMenuStrip contextMenu = rowContextMenu = new ContextMenuStrip();
 
             ToolStripMenuItem loadItem = new ToolStripMenuItem("Load Prompt");
             loadItem.Click += (s, ev) =>

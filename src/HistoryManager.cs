@@ -52,7 +52,8 @@ namespace CodedSlide
             catch (Exception ex)
             {
                 System.Diagnostics.Debug.WriteLine($"HistoryManager: Failed to load history: {ex.Message}");
-                return new List<PromptHistoryItem>();
+                // Callers that save what they loaded must not write over a file they could not read
+                throw;
             }
         }
 

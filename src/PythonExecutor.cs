@@ -69,6 +69,8 @@ namespace CodedSlide
             }
             catch (Exception ex)
             {
+                // An engine that is not fully set up, its sandbox above all, runs no script
+                engine = null;
                 throw new Exception("Failed to initialize Python engine: " + ex.Message, ex);
             }
         }
@@ -109,7 +111,7 @@ def _restricted_import(name, *args, **kwargs):
     if name == 'os':
         m = _original_import(name, *args, **kwargs)
         # Remove destructive methods
-        destructive = ['remove', 'unlink', 'rmdir', 'removedirs', 'rename', 'renames', 'mkdir', 'mkdirs', 'chmod', 'chown', 'link', 'symlink', 'system', 'popen', 'popen2', 'popen3', 'popen4', 'spawnl', 'spawnle', 'spawnv', 'spawnve', 'execv', 'execve']
+        destructive = ['remove', 'unlink', 'rmdir', 'removedirs', 'rename', 'renames', 'mkdir', 'mkdirs', 'chmod', 'chown', 'link', 'symlink', 'system', 'popen', 'popen2', 'popen3', 'popen4', 'spawnl', 'spawnle', 'spawnv', 'spawnve', 'execv', 'execve', 'open', 'write', 'fdopen', 'makedirs', 'replace', 'truncate', 'ftruncate', 'startfile', 'execl', 'execle', 'execlp', 'execlpe', 'execvp', 'execvpe', 'spawnlp', 'spawnlpe', 'spawnvp', 'spawnvpe', 'posix_spawn', 'posix_spawnp', 'fork', 'forkpty']
         for bad in destructive:
             try: delattr(m, bad)
             except: pass
@@ -126,7 +128,12 @@ __builtins__['__import__'] = _restricted_import";
 
             try
             {
-                engine.Execute(blockingCode, scope);
+                // The hooks run in a scope of their own: what they keep (the original import and
+                // open, sys) stays out of the scripts' reach
+                ScriptScope hookScope = engine.CreateScope();
+                hookScope.SetVariable("_json_shim", scope.GetVariable("_json_shim"));
+                hookScope.SetVariable("_random_shim", scope.GetVariable("_random_shim"));
+                engine.Execute(blockingCode, hookScope);
                 
                 // Also make file operations read-only
                 string noFileWrite = @"_original_open = open
@@ -135,11 +142,11 @@ def _safe_open(file, mode='r', *args, **kwargs):
         raise RuntimeError('🔒 Security: File Write Access is DENIED. Read-only allowed.')
     return _original_open(file, mode, *args, **kwargs)
 __builtins__['open'] = _safe_open";
-                engine.Execute(noFileWrite, scope);
+                engine.Execute(noFileWrite, hookScope);
             }
             catch (Exception ex)
             {
-                System.Diagnostics.Debug.WriteLine("Failed to set up import restrictions: " + ex.Message);
+                throw new Exception("Failed to set up import restrictions: " + ex.Message, ex);
             }
 
             // Create PpSlideLayout constants class
@@ -149,8 +156,8 @@ __builtins__['open'] = _safe_open";
     ppLayoutBlank = 12
     ppLayoutTitleOnly = 11
     ppLayoutObject = 16
-    ppLayoutComparison = 3
-    ppLayoutContentWithCaption = 4
+    ppLayoutComparison = 34
+    ppLayoutContentWithCaption = 35
 
 PpSlideLayout = _LayoutEnum()
 globals().update((k, v) for k, v in vars(_LayoutEnum).items() if k.startswith('ppLayout'))";
@@ -224,7 +231,7 @@ DARK_GREEN = 0x008000
 GRAY = 0x808080
 LIGHT_GRAY = 0xC0C0C0
 DARK_GRAY = 0x404040
-BROWN = 0x004B00
+BROWN = 0x2A2AA5
 NAVY = 0x800000
 TEAL = 0x808000
 MAROON = 0x000080
@@ -432,9 +439,10 @@ INDIGO = 0x82004B";
             // Professional Image Downloader: Downloads to a temp file and returns the path
             scope.SetVariable("download_image", new Func<string, string>((url) =>
             {
+                string tempFile = null;
                 try
                 {
-                    string tempFile = System.IO.Path.GetTempFileName();
+                    tempFile = System.IO.Path.GetTempFileName();
                     using (var client = new System.Net.WebClient())
                     {
                         client.Headers.Add("User-Agent", "CodedSlide/1.0");
@@ -444,6 +452,7 @@ INDIGO = 0x82004B";
                 }
                 catch (Exception ex)
                 {
+                    if (tempFile != null) File.Delete(tempFile);
                     throw new Exception("Download Error: " + ex.Message);
                 }
             }));
@@ -589,12 +598,13 @@ INDIGO = 0x82004B";
             // Shorten Python traceback details if too verbose
             if (message.Contains("Traceback"))
             {
-                var lines = message.Split('\n');
+                var lines = message.Trim().Split('\n');
                 foreach (var line in lines)
                 {
                     if (line.Trim().StartsWith("File") || line.Contains("line"))
                     {
-                        return line.Trim();
+                        // The location, then the last line: the error's type and message
+                        return line.Trim() + ": " + lines[lines.Length - 1].Trim();
                     }
                 }
             }

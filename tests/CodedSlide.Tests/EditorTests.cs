@@ -65,6 +65,8 @@ presentation.Slides.Add(1, ppLayoutBlank)
 shape = s.Shapes.AddShape(msoShapeRectangle, 10, 10, 100, 50)
 s.TimeLine.MainSequence.AddEffect(shape, msoAnimEffectFade)
 print(ppLayoutTitle == PpSlideLayout.ppLayoutTitle)
+print(ppLayoutComparison)
+print(PpSlideLayout.ppLayoutContentWithCaption)
 print(presentation.Slides.Count)
 print(msoShapeOval)
 print(MsoShapes.msoShapeRectangle)
@@ -75,7 +77,7 @@ print(msoAnchorMiddle)
 print(RED)");
 
             Assert.True(result.Success, result.ErrorMessage);
-            Assert.Equal("True\n2\n9\n1\nTrue\n61\n2\n3\n255", result.Output.Replace("\r", ""));
+            Assert.Equal("True\n34\n35\n2\n9\n1\nTrue\n61\n2\n3\n255", result.Output.Replace("\r", ""));
             Assert.Equal(2, app.ActivePresentation.Slides[2].Shapes.Count);
         }
 
@@ -105,6 +107,10 @@ print(math.floor(2.5))");
             string file = Path.GetTempFileName();
             Assert.Contains("File Write Access is DENIED", Run($"open(r'{file}', 'w')").ErrorMessage);
             Assert.True(Run($"open(r'{file}', 'rb').read()").Success);
+            // What the sandbox's own setup keeps is out of the scripts' reach
+            Assert.Contains("'_original_import' is not defined", Run("_original_import('sys')").ErrorMessage);
+            Assert.Contains("'sys' is not defined", Run("sys.modules").ErrorMessage);
+            Assert.Contains("'_original_open' is not defined", Run($"_original_open(r'{file}', 'w')").ErrorMessage);
         }
 
         [Fact]
