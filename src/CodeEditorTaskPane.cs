@@ -28,7 +28,7 @@ namespace CodedSlide
         private List<CodePin> pins;
         private const string PINS_FILE = "pins.json";
 
-        // ✅ AI Tab Components
+        // AI Tab Components
         private TabPage aiTab;
         private RichTextBox promptBox;
         private RichTextBox previewBox;
@@ -42,12 +42,12 @@ namespace CodedSlide
         private bool isGenerating = false;
         private Timer brewingTimer;
 
-        // ✅ History Tab Components
+        // History Tab Components
         private TabPage historyTab;
         private ListBox historyList;
         private Label historyCountLabel;
 
-        // ✅ Tab Control to switch between Code Editor and Pins
+        // Tab Control to switch between Code Editor and Pins
         private TabControl mainTabs;
 
         // The menu of the last right-click on a pin or history row
@@ -66,7 +66,7 @@ namespace CodedSlide
             this.Size = new Size(600, 600);
             this.BackColor = Color.White;
 
-            // ✅ Main Tab Control
+            // Main Tab Control
             mainTabs = new TabControl
             {
                 Dock = DockStyle.Fill,
@@ -143,7 +143,7 @@ namespace CodedSlide
             pinRibbonButton.FlatAppearance.BorderSize = 0;
             pinRibbonButton.Click += PinRibbonButton_Click;
 
-            // ✅ Word Wrap Checkbox (Simple)
+            // Word Wrap Checkbox (Simple)
             wordWrapCheckBox = new CheckBox
             {
                 Text = "Wrap",
@@ -974,7 +974,7 @@ print(""Slide created!"")";
             PinToRibbon();
         }
 
-        // ✅ Initialize AI Tab Logic
+        // Initialize AI Tab Logic
         private void InitializeAiTab()
         {
             // Any failure while building the tab is shown once as a message box. The tab is then
@@ -1288,7 +1288,7 @@ print(""Slide created!"")";
                                      !code.StartsWith("print('API Error:") &&
                                      !code.StartsWith("# Error:");
 
-                // ✅ Save to History
+                // Save to History
                 HistoryManager.SaveItem(prompt, code, modelId, wasSuccessful);
 
                 // Return to UI Thread for final update
@@ -1298,14 +1298,14 @@ print(""Slide created!"")";
                     {
                         previewBox.Text = code;
                         ResetGenerateButton();
-                        RefreshHistoryList(); // ✅ Refresh history tab
+                        RefreshHistoryList(); // Refresh history tab
                     }));
                 }
                 else
                 {
                     previewBox.Text = code;
                     ResetGenerateButton();
-                    RefreshHistoryList(); // ✅ Refresh history tab
+                    RefreshHistoryList(); // Refresh history tab
                 }
             }
             catch (Exception ex)
@@ -1474,7 +1474,7 @@ print(""Slide created!"")";
         }
 
         // ============================================================
-        // ✅ HISTORY TAB - View and reuse past prompts
+        // HISTORY TAB - View and reuse past prompts
         // ============================================================
         private void InitializeHistoryTab()
         {
