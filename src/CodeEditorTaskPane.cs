@@ -549,9 +549,7 @@ print(""Slide created!"")";
                     // Running replaces whatever is in the editor, without asking to save it.
                     editorTextBox.Text = pin.Code;
                     // Switch to editor tab and run
-                    var tabControl = this.Controls[0] as TabControl;
-                    if (tabControl != null)
-                        tabControl.SelectedIndex = 0;
+                    mainTabs.SelectedIndex = 0;
                     AddConsoleMessage("📋 Loaded and running: " + pin.Name, ConsoleMessageType.Info);
                     // RunCode reads the editor text, so the snippet must be placed in the editor
                     // before this call.
@@ -561,9 +559,7 @@ print(""Slide created!"")";
                 {
                     editorTextBox.Text = pin.Code;
                     // Switch to editor tab so user can edit
-                    var tabControl = this.Controls[0] as TabControl;
-                    if (tabControl != null)
-                        tabControl.SelectedIndex = 0;
+                    mainTabs.SelectedIndex = 0;
                     AddConsoleMessage("📋 Loaded snippet: " + pin.Name, ConsoleMessageType.Info);
                 }
             }

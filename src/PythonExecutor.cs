@@ -498,7 +498,7 @@ INDIGO = 0x82004B";
                 // Execute the Python code
                 System.Diagnostics.Debug.WriteLine("Execute: About to execute Python code");
                 System.Diagnostics.Debug.WriteLine($"Execute: Code length: {pythonCode.Length} characters");
-                var result_obj = engine.Execute(pythonCode, scope);
+                engine.Execute(pythonCode, scope);
                 System.Diagnostics.Debug.WriteLine("Execute: Python execution completed");
 
                 // Flush all writers
